@@ -58,6 +58,117 @@ namespace plugins
             homologacao = "http://tbhomologacao.MUNICIPIO.UF.gov.br/services/Abrasf23?wsdl";
         }
 
+        public void EnviarLoteRps(String url, X509Certificate2 certificado, nfsetipos.BeltaroEnviarLoteRpsEnvio envio, ref String resposta)
+        {
+            try
+            {
+                string resp = GetReturn(Transmite(url, certificado, "RecepcionarLoteRps", Serializa(ConverteEnviarLoteRpsEnvio(envio))));
+                resposta = Serializa(ConverteEnviarLoteRpsResposta(Desserializa<nfse_beldavikws.EnviarLoteRpsResposta>(resp)));
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("EnviarLoteRpsResposta", ex);
+            }
+        }
+
+        /// <summary>
+        /// The same lot as EnviarLoteRps, sent under the root element EnviarLoteRpsSincronoEnvio.
+        /// </summary>
+        public void EnviarLoteRpsSincrono(String url, X509Certificate2 certificado, nfsetipos.BeltaroEnviarLoteRpsEnvio envio, ref String resposta)
+        {
+            try
+            {
+                string resp = GetReturn(Transmite(url, certificado, "RecepcionarLoteRpsSincrono", Serializa(ConverteEnviarLoteRpsEnvio(envio), "EnviarLoteRpsSincronoEnvio")));
+                resposta = Serializa(ConverteEnviarLoteRpsSincronoResposta(Desserializa<nfse_beldavikws.EnviarLoteRpsSincronoResposta>(resp)));
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("EnviarLoteRpsSincronoResposta", ex);
+            }
+        }
+
+        public void ConsultarLoteRps(String url, X509Certificate2 certificado, nfsetipos.BeltaroConsultarLoteRpsEnvio envio, ref String resposta)
+        {
+            try
+            {
+                string resp = GetReturn(Transmite(url, certificado, "ConsultarLoteRps", Serializa(ConverteConsultarLoteRpsEnvio(envio))));
+                resposta = Serializa(ConverteConsultarLoteRpsResposta(Desserializa<nfse_beldavikws.ConsultarLoteRpsResposta>(resp)));
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("ConsultarLoteRpsResposta", ex);
+            }
+        }
+
+        public void ConsultarNfseRps(String url, X509Certificate2 certificado, nfsetipos.BeltaroConsultarNfseRpsEnvio envio, ref String resposta)
+        {
+            try
+            {
+                string resp = GetReturn(Transmite(url, certificado, "ConsultarNfsePorRps", Serializa(ConverteConsultarNfseRpsEnvio(envio))));
+                resposta = ConverteConsultarNfseRpsRespostaOrig(resp, envio);
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("ConsultarNfseRpsResposta", ex);
+            }
+        }
+
+        public void ConsultarNfse(String url, X509Certificate2 certificado, nfsetipos.BeltaroConsultarNfseEnvio envio, ref String resposta)
+        {
+            try
+            {
+                string resp = GetReturn(Transmite(url, certificado, "ConsultarNfsePorFaixa", Serializa(ConverteConsultarNfseEnvio(envio))));
+                resposta = ConverteConsultarNfseFaixaRespostaOrig(resp, envio);
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("ConsultarNfseFaixaResposta", ex);
+            }
+        }
+
+        public void CancelarNfse(String url, X509Certificate2 certificado, nfsetipos.BeltaroCancelarNfseEnvio envio, ref String resposta)
+        {
+            try
+            {
+                string resp = GetReturn(Transmite(url, certificado, "CancelarNfse", Serializa(ConverteCancelarNfseEnvio(envio))));
+                resposta = TrataRespostaCancelarNfse(resp, envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item);
+            }
+            catch (Exception ex)
+            {
+                resposta = RespostaErro("CancelarNfseResposta", ex);
+            }
+        }
+
+        /// <summary>
+        /// Serializes without an XML declaration. A root name replaces the type's own root element.
+        /// </summary>
+        private static string Serializa(object obj, string raiz = null)
+        {
+            XmlSerializer serializador = raiz == null ? new XmlSerializer(obj.GetType())
+                : new XmlSerializer(obj.GetType(), new XmlRootAttribute(raiz) { Namespace = NAMESPACE });
+            StringBuilder xml = new StringBuilder();
+            using (XmlWriter escritor = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                serializador.Serialize(escritor, obj);
+            return xml.ToString();
+        }
+
+        private static T Desserializa<T>(string xml)
+        {
+            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
+        }
+
+        /// <summary>
+        /// A failed call ("" from Transmite makes GetReturn throw) or any exception: the operation's
+        /// standard reply element with one E99 message carrying the exception text, as in
+        /// TrataRespostaCancelarNfse's catch.
+        /// </summary>
+        private static string RespostaErro(string elemento, Exception ex)
+        {
+            nfsecomum.Log.WriteLine("ERRO " + elemento + ": " + ex.Message);
+            return "<" + elemento + " xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(ex.Message) +
+                "</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></" + elemento + ">";
+        }
+
         /// <summary>
         /// Logs the server certificate subject and accepts the certificate only when the platform
         /// reported no SSL policy errors.
@@ -336,9 +447,9 @@ namespace plugins
             nfsetipos.EnviarLoteRpsSincronoResposta dest = new nfsetipos.EnviarLoteRpsSincronoResposta();
             dest.Item = new object[1];
 
-            if (orig.Item == typeof(nfse_beldavikws.EnviarLoteRpsSincronoRespostaListaNfse))
+            if (orig.Item.GetType() == typeof(nfse_beldavikws.EnviarLoteRpsSincronoRespostaListaNfse))
             {
-                dest.Item = new nfsetipos.EnviarLoteRpsSincronoResposta();
+                dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
                 nfse_beldavikws.EnviarLoteRpsSincronoRespostaListaNfse respOrig = (nfse_beldavikws.EnviarLoteRpsSincronoRespostaListaNfse)orig.Item;
 
                 nfse_beldavikws.tcInfNfse nfseOrig = respOrig.CompNfse[0].Nfse.InfNfse;
