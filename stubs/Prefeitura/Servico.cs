@@ -56,11 +56,12 @@ namespace Prefeitura
             ouvinte.Start();
             new Thread(() =>
             {
-                // Um pedido por vez, então as listas não precisam de trava.
+                // Um pedido por vez, então as listas não precisam de trava. Um cliente que desiste
+                // no meio não derruba o serviço.
                 while (ouvinte.IsListening)
                 {
                     try { Responde(ouvinte.GetContext()); }
-                    catch (Exception) when (!ouvinte.IsListening) { }
+                    catch (Exception) { }
                 }
             }) { IsBackground = true }.Start();
         }
