@@ -116,7 +116,8 @@ namespace Prefeitura
                     return new XElement(ns + "ConsultarLoteRpsResposta", new XElement(ns + "Situacao", lote.Erros != null ? 3 : 4), lote.Erros ?? ListaNfse(lote.Notas));
                 case "ConsultarNfsePorRps":
                     string rps = ChaveRps(envio.Element(ns + "IdentificacaoRps"));
-                    Nota nota = notas.FirstOrDefault(n => n.Prestador == CpfCnpj(envio.Element(ns + "Prestador")) && n.Rps == rps);
+                    prestador = CpfCnpj(envio.Element(ns + "Prestador"));
+                    Nota nota = notas.FirstOrDefault(n => n.Prestador == prestador && n.Rps == rps);
                     return new XElement(ns + "ConsultarNfseRpsResposta", nota != null ? nota.CompNfse : Mensagem("E13", "RPS não encontrado."));
                 case "ConsultarNfsePorFaixa":
                     return new XElement(ns + "ConsultarNfseFaixaResposta", ConsultaFaixa(envio));
@@ -210,8 +211,7 @@ namespace Prefeitura
             long final = (long?)faixa.Element(ns + "NumeroNfseFinal") ?? inicial;
             int pagina = (int?)envio.Element(ns + "Pagina") ?? 1;
             string prestador = CpfCnpj(envio.Element(ns + "Prestador"));
-            List<Nota> achadas = notas.Where(n => n.Prestador == prestador &&
-                (n.Sequencia >= inicial && n.Sequencia <= final || long.Parse(n.Numero) >= inicial && long.Parse(n.Numero) <= final)).ToList();
+            List<Nota> achadas = notas.Where(n => n.Prestador == prestador && NaFaixa(n, inicial, final)).ToList();
             List<Nota> pagina50 = achadas.Skip((pagina - 1) * 50).Take(50).ToList();
             if (pagina50.Count == 0)
                 return Mensagem("E14", "Nenhuma NFS-e encontrada na faixa.");
@@ -240,12 +240,18 @@ namespace Prefeitura
             return new XElement(ns + "RetCancelamento", cancelamento);
         }
 
+        private Nota Acha(string prestador, long numero)
+        {
+            return notas.FirstOrDefault(n => n.Prestador == prestador && NaFaixa(n, numero, numero));
+        }
+
         /// <summary>
         /// Um número pedido acha a nota pela sequência ou pelo número completo, como inteiros.
         /// </summary>
-        private Nota Acha(string prestador, long numero)
+        private static bool NaFaixa(Nota nota, long inicial, long final)
         {
-            return notas.FirstOrDefault(n => n.Prestador == prestador && (n.Sequencia == numero || long.Parse(n.Numero) == numero));
+            long numero = long.Parse(nota.Numero);
+            return nota.Sequencia >= inicial && nota.Sequencia <= final || numero >= inicial && numero <= final;
         }
 
         private XElement ListaNfse(List<Nota> lista)
