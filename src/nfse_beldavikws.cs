@@ -77,6 +77,8 @@ namespace nfse_beldavikws
         public tcValoresDeclaracaoServico Valores;
         public sbyte IssRetido;
         public sbyte ResponsavelRetencao;
+        [XmlIgnore]
+        public bool ResponsavelRetencaoSpecified;
         public tsItemListaServico ItemListaServico;
         public int CodigoCnae;
         [XmlIgnore]

@@ -342,6 +342,7 @@ namespace plugins
                 valoresdest.DescontoCondicionadoSpecified = valoresorig.DescontoCondicionadoSpecified;
 
                 servicodest.IssRetido = servicoorig.IssRetido;
+                servicodest.ResponsavelRetencaoSpecified = servicoorig.ResponsavelRetencaoSpecified;
                 servicodest.ResponsavelRetencao = servicoorig.ResponsavelRetencao;
                 // The list item becomes an enum name, so "14.01" becomes Item1401. Unknown values
                 // fall back to Item0101.
@@ -939,8 +940,8 @@ namespace plugins
 
 
                     servicodest.IssRetido = servicoorig.IssRetido;
-                    servicodest.ResponsavelRetencaoSpecified = servicodest.ResponsavelRetencaoSpecified;
-                    servicodest.ResponsavelRetencao = servicodest.ResponsavelRetencao;
+                    servicodest.ResponsavelRetencaoSpecified = servicoorig.ResponsavelRetencaoSpecified;
+                    servicodest.ResponsavelRetencao = servicoorig.ResponsavelRetencao;
                     // This yields the enum name, so "Item1401" reaches the standard type, not
                     // "14.01".
                     servicodest.ItemListaServico = ((object)servicoorig.ItemListaServico).ToString();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml.Serialization;
 using nfse_beldavikws;
 using plugins;
 using Xunit;
@@ -37,7 +38,8 @@ namespace Testes
         {
             nfsetipos.BeltaroEnviarLoteRpsEnvio envio = Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("enviar.xml");
             envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = "outro";
-            tcInfDeclaracaoPrestacaoServico[] rps = Array.ConvertAll(plugin.ConverteEnviarLoteRpsEnvio(envio).LoteRps.ListaRps, r => r.InfDeclaracaoPrestacaoServico);
+            EnviarLoteRpsEnvio lote = plugin.ConverteEnviarLoteRpsEnvio(envio);
+            tcInfDeclaracaoPrestacaoServico[] rps = Array.ConvertAll(lote.LoteRps.ListaRps, r => r.InfDeclaracaoPrestacaoServico);
 
             // Exigível (1): município de incidência, país 1058 sem país no complemento, Uf enviada.
             Assert.True(rps[0].Servico.MunicipioIncidenciaSpecified);
@@ -51,6 +53,13 @@ namespace Testes
             Assert.Equal("2496", rps[1].Servico.CodigoPais);
             Assert.False(rps[1].Tomador.Endereco.UfSpecified);
             Assert.Equal("12345678000195", rps[1].Prestador.CpfCnpj.Item);
+            // ResponsavelRetencao só no XML do RPS que o tem (o primeiro).
+            StringWriter xml = new StringWriter();
+            new XmlSerializer(typeof(EnviarLoteRpsEnvio)).Serialize(xml, lote);
+            string[] partes = xml.ToString().Split(new[] { "<ResponsavelRetencao>" }, StringSplitOptions.None);
+            Assert.Equal(2, partes.Length);
+            Assert.DoesNotContain("<Numero>2</Numero>", partes[0]);
+            Assert.StartsWith("1<", partes[1]);
 
             // Outra exigibilidade com país no complemento: o país do próprio serviço; 6 e 7 têm incidência.
             nfsetipos.tcDadosServico servico = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[1].InfDeclaracaoPrestacaoServico.Servico;

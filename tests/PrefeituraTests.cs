@@ -77,6 +77,7 @@ namespace Testes
             string processado = consulta("0000000001");
             Assert.Equal("4", Valor(processado, "Situacao"));
             Assert.Equal(DateTime.Now.Year + "00000001", Valor(processado, "Numero"));
+            Assert.Equal("1", Valor(processado, "ResponsavelRetencao"));
             string comErro = consulta("0000000002");
             Assert.Equal("3", Valor(comErro, "Situacao"));
             Assert.Equal("E10", Valor(comErro, "Codigo"));
