@@ -417,12 +417,11 @@ namespace plugins
                     tomadordest.Endereco.Bairro = tomadororig.Endereco.Bairro;
                     tomadordest.Endereco.CodigoMunicipioSpecified = tomadororig.Endereco.CodigoMunicipioSpecified;
                     tomadordest.Endereco.CodigoMunicipio = tomadororig.Endereco.CodigoMunicipio;
-                    // UfSpecified is set only for a non-empty Uf, so an empty Uf is left out of
-                    // the XML even though SelecionaUF maps it to DF. A null Uf throws inside
-                    // SelecionaUF.
+                    // UfSpecified is set only for a non-empty Uf, so an empty or missing Uf is left
+                    // out of the XML even though SelecionaUF maps it to DF.
                     if (tomadororig.Endereco.Uf != null && tomadororig.Endereco.Uf != "")
                         tomadordest.Endereco.UfSpecified = true;
-                    tomadordest.Endereco.Uf = SelecionaUF(tomadororig.Endereco.Uf);
+                    tomadordest.Endereco.Uf = SelecionaUF(tomadororig.Endereco.Uf ?? "");
                     tomadordest.Endereco.Cep = tomadororig.Endereco.Cep;
                 }
                 if (tomadororig.Contato != null)
@@ -448,6 +447,16 @@ namespace plugins
             nfsetipos.EnviarLoteRpsSincronoResposta dest = new nfsetipos.EnviarLoteRpsSincronoResposta();
             dest.Item = new object[1];
 
+            if (orig.Item.GetType() == typeof(nfse_beldavikws.ListaMensagemRetorno))
+            {
+                dest.Item = new nfsetipos.ListaMensagemRetorno();
+                ConverteListaMensagemRetorno((nfse_beldavikws.ListaMensagemRetorno)orig.Item, (nfsetipos.ListaMensagemRetorno)dest.Item);
+            }
+            if (orig.Item.GetType() == typeof(nfse_beldavikws.ListaMensagemRetornoLote))
+            {
+                dest.Item = new nfsetipos.ListaMensagemRetornoLote();
+                ConverteListaMensagemRetornoLote((nfse_beldavikws.ListaMensagemRetornoLote)orig.Item, (nfsetipos.ListaMensagemRetornoLote)dest.Item);
+            }
             if (orig.Item.GetType() == typeof(nfse_beldavikws.EnviarLoteRpsSincronoRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
@@ -864,8 +873,8 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipioSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
                 // Boxing and then calling ToString gives the enum member name, so tsUf.SP becomes
-                // "SP".
-                nfseDest.EnderecoPrestadorServico.Uf = ((object)nfseOrig.PrestadorServico.Endereco.Uf).ToString();
+                // "SP". A Uf the city left out stays null.
+                nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.UfSpecified ? ((object)nfseOrig.PrestadorServico.Endereco.Uf).ToString() : null;
                 if (nfseOrig.PrestadorServico.Endereco.CodigoPais != null)
                 {
                     // The city's country code is text. A non-numeric value throws FormatException
@@ -971,13 +980,19 @@ namespace plugins
                 {
                     infdest.Tomador = new nfsetipos.tcDadosTomador();
 
-                    // When a Tomador is present, its IdentificacaoTomador and CpfCnpj must be too,
-                    // since they are read without null tests.
-                    infdest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
-                    infdest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                    infdest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (infsorig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_beldavikws.ItemChoiceType.Cnpj) ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
-                    infdest.Tomador.IdentificacaoTomador.CpfCnpj.Item = infsorig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-                    infdest.Tomador.IdentificacaoTomador.InscricaoMunicipal = infsorig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    // IdentificacaoTomador and its CpfCnpj are copied only when the city returned
+                    // them, as they are sent.
+                    if (infsorig.Tomador.IdentificacaoTomador != null)
+                    {
+                        infdest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
+                        if (infsorig.Tomador.IdentificacaoTomador.CpfCnpj != null)
+                        {
+                            infdest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                            infdest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (infsorig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_beldavikws.ItemChoiceType.Cnpj) ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf;
+                            infdest.Tomador.IdentificacaoTomador.CpfCnpj.Item = infsorig.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                        }
+                        infdest.Tomador.IdentificacaoTomador.InscricaoMunicipal = infsorig.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                    }
                     infdest.Tomador.RazaoSocial = infsorig.Tomador.RazaoSocial;
 
                     if (infsorig.Tomador.Endereco != null)
@@ -989,13 +1004,13 @@ namespace plugins
                         infdest.Tomador.Endereco.Bairro = infsorig.Tomador.Endereco.Bairro;
                         infdest.Tomador.Endereco.CodigoMunicipioSpecified = infsorig.Tomador.Endereco.CodigoMunicipioSpecified;
                         infdest.Tomador.Endereco.CodigoMunicipio = infsorig.Tomador.Endereco.CodigoMunicipio;
-                        infdest.Tomador.Endereco.Uf = ((object)infsorig.Tomador.Endereco.Uf).ToString();
+                        infdest.Tomador.Endereco.Uf = infsorig.Tomador.Endereco.UfSpecified ? ((object)infsorig.Tomador.Endereco.Uf).ToString() : null;
                         if (infsorig.Tomador.Endereco.CodigoPais != null)
                         {
                             infdest.Tomador.Endereco.CodigoPais = Int32.Parse(infsorig.Tomador.Endereco.CodigoPais);
                             infdest.Tomador.Endereco.CodigoPaisSpecified = true;
                         }
-                        infdest.Tomador.Endereco.Cep = (infsorig.Tomador.Endereco.Cep).ToString();
+                        infdest.Tomador.Endereco.Cep = infsorig.Tomador.Endereco.Cep;
                     }
 
                     if (infsorig.Tomador.Contato != null)

@@ -48,16 +48,39 @@ namespace Testes
             Assert.Equal("E11", Valor(Envia("enviar.xml"), "Codigo"));
         }
 
+        private string EnviaSincrono(BeltaroEnviarLoteRpsEnvio envio)
+        {
+            string resposta = "";
+            plugin.EnviarLoteRpsSincrono(url, null, envio, ref resposta);
+            return resposta;
+        }
+
         [Fact]
         public void EnviarLoteRpsSincrono()
         {
-            string resposta = "";
-            plugin.EnviarLoteRpsSincrono(url, null, Le<BeltaroEnviarLoteRpsEnvio>("sincrono.xml"), ref resposta);
+            string resposta = EnviaSincrono(Le<BeltaroEnviarLoteRpsEnvio>("sincrono.xml"));
             Assert.Equal(DateTime.Now.Year + "00000001", Valor(resposta, "Numero"));
             Assert.Matches(new Regex("^[A-Za-z0-9]{9}$"), Valor(resposta, "CodigoVerificacao"));
             Assert.Equal("7.50", Valor(resposta, "ValorIss"));
             Assert.Contains("<EnderecoPrestadorServico><CodigoMunicipio>4106902</CodigoMunicipio><Uf>PR</Uf>", resposta);
             Assert.Null(Valor(resposta, "PrestadorServico"));
+
+            // As recusas da prefeitura chegam ao integrador: lote repetido (E11), RPS repetido (E10).
+            BeltaroEnviarLoteRpsEnvio envio = Le<BeltaroEnviarLoteRpsEnvio>("sincrono.xml");
+            Assert.Equal("E11", Valor(EnviaSincrono(envio), "Codigo"));
+            envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote = "3";
+            Assert.Equal("E10", Valor(EnviaSincrono(envio), "Codigo"));
+
+            // Tomador sem CpfCnpj, Uf e Cep: a nota é emitida e volta sem eles.
+            envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote = "4";
+            tcInfDeclaracaoPrestacaoServico rps = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+            rps.Rps.IdentificacaoRps.Numero = "4";
+            rps.Tomador.IdentificacaoTomador.CpfCnpj = null;
+            rps.Tomador.Endereco.Uf = null;
+            rps.Tomador.Endereco.Cep = null;
+            resposta = EnviaSincrono(envio);
+            Assert.Equal(DateTime.Now.Year + "00000002", Valor(resposta, "Numero"));
+            Assert.Contains("<Tomador><IdentificacaoTomador /><RazaoSocial>Cliente Exemplo Ltda</RazaoSocial><Endereco><Endereco>Rua das Flores</Endereco><Numero>100</Numero><Bairro>Centro</Bairro><CodigoMunicipio>3550308</CodigoMunicipio></Endereco>", resposta);
         }
 
         [Fact]
