@@ -1202,21 +1202,21 @@ namespace plugins
         /// </summary>
         private string MontaCompNfse(string respPrefeitura, string cnpj, string rpsSerie)
         {
-            XmlDocument xmlRelease = new XmlDocument();
-            xmlRelease.XmlResolver = null;
-            xmlRelease.LoadXml(respPrefeitura);
+            XmlDocument xmlResposta = new XmlDocument();
+            xmlResposta.XmlResolver = null;
+            xmlResposta.LoadXml(respPrefeitura);
             string numeroNota = "";
-            XmlNodeList nNumeroNota = xmlRelease.GetElementsByTagName("Numero", "*");
+            XmlNodeList nNumeroNota = xmlResposta.GetElementsByTagName("Numero", "*");
             numeroNota = nNumeroNota[0].InnerText;
 
-            XmlNodeList nIdentificacaoRps = xmlRelease.GetElementsByTagName("IdentificacaoRps");
-            XmlNodeList nDadosRps = xmlRelease.GetElementsByTagName("InfDeclaracaoPrestacaoServico");
+            XmlNodeList nIdentificacaoRps = xmlResposta.GetElementsByTagName("IdentificacaoRps");
+            XmlNodeList nDadosRps = xmlResposta.GetElementsByTagName("InfDeclaracaoPrestacaoServico");
             string NumeroRps = nIdentificacaoRps[0].ChildNodes[0].InnerText;
             string Serie = nIdentificacaoRps[0].ChildNodes[1].InnerText;
             if (Serie.Equals("") || Serie == null) Serie = rpsSerie;
-            XmlNodeList nDataEmissao = xmlRelease.GetElementsByTagName("DataEmissao", "*");
-            XmlNodeList ZCodigoVerificacao = xmlRelease.GetElementsByTagName("CodigoVerificacao", "*");
-            string CodigoVerificacao = nIdentificacaoRps[0].ChildNodes[2].InnerText;
+            XmlNodeList nDataEmissao = xmlResposta.GetElementsByTagName("DataEmissao", "*");
+            XmlNodeList nCodigoVerificacao = xmlResposta.GetElementsByTagName("CodigoVerificacao", "*");
+            string TipoRps = nIdentificacaoRps[0].ChildNodes[2].InnerText;
             // Competencia is the second child of the first InfDeclaracaoPrestacaoServico, read by
             // position.
             string DataCompetencia = nDadosRps[0].ChildNodes[1].InnerText;
@@ -1244,11 +1244,11 @@ namespace plugins
             // Status 0, OptanteSimplesNacional 2 and IncentivoFiscal 2 are fixed in this output.
             // The RPS DataEmissao repeats the competence date.
             return "<CompNfse><Nfse><InfNfse><Numero>" + numeroNota + "</Numero>" +
-                   "<CodigoVerificacao>" + ZCodigoVerificacao[0].InnerText + "</CodigoVerificacao>" +
+                   "<CodigoVerificacao>" + nCodigoVerificacao[0].InnerText + "</CodigoVerificacao>" +
                    "<DataEmissao>" + DataNota + "</DataEmissao>" +
                    "<DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + NumeroRps + "</Numero>" +
                    "<Serie>" + Serie + "</Serie>" +
-                   "<Tipo>" + CodigoVerificacao + "</Tipo></IdentificacaoRps>" +
+                   "<Tipo>" + TipoRps + "</Tipo></IdentificacaoRps>" +
                    "<DataEmissao>" + FormataDataRetorno(DataCompetencia) + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + FormataDataRetorno(DataCompetencia) + "</Competencia>" +
                    "<OptanteSimplesNacional>2</OptanteSimplesNacional><IncentivoFiscal>2</IncentivoFiscal></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico>" +
                    "</InfNfse></Nfse></CompNfse>";
@@ -1426,16 +1426,16 @@ namespace plugins
         /// </summary>
         public static string MontaCompNfse(string respPrefeitura, string cnpj)
         {
-            XmlDocument xmlRelease = new XmlDocument();
-            xmlRelease.XmlResolver = null;
-            xmlRelease.LoadXml(respPrefeitura);
+            XmlDocument xmlResposta = new XmlDocument();
+            xmlResposta.XmlResolver = null;
+            xmlResposta.LoadXml(respPrefeitura);
 
-            XmlNodeList nlNumeroNota = xmlRelease.GetElementsByTagName("Numero", "*");
-            XmlNodeList nlCodigoVerificacao = xmlRelease.GetElementsByTagName("CodigoVerificacao", "*");
-            XmlNodeList nlIdentificacaoRps = xmlRelease.GetElementsByTagName("IdentificacaoRps");
-            XmlNodeList nlDataEmissao = xmlRelease.GetElementsByTagName("DataEmissao");
+            XmlNodeList nlNumeroNota = xmlResposta.GetElementsByTagName("Numero", "*");
+            XmlNodeList nlCodigoVerificacao = xmlResposta.GetElementsByTagName("CodigoVerificacao", "*");
+            XmlNodeList nlIdentificacaoRps = xmlResposta.GetElementsByTagName("IdentificacaoRps");
+            XmlNodeList nlDataEmissao = xmlResposta.GetElementsByTagName("DataEmissao");
 
-            XmlNodeList nlOptanteSimplesNacional = xmlRelease.GetElementsByTagName("OptanteSimplesNacional", "*");
+            XmlNodeList nlOptanteSimplesNacional = xmlResposta.GetElementsByTagName("OptanteSimplesNacional", "*");
 
 
             string numeroRps = "";
@@ -1479,10 +1479,10 @@ namespace plugins
              * Para a consulta da NF não é necessária a concatenação da Unidade Gestora, na consulta é retornado essa informação e para a consulta precisa-se somente do 
              * número da nota, concatenar causa problemas na consulta.
              */
-            var paramNumeroNotaPrefeitura1 = Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(cnpj);
+            var paramNumeroNotaPrefeitura = Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(cnpj);
             // When the setting is false, the number is normalized by retornaNumeroNfse. When it is
             // true, the number is used exactly as returned.
-            if (!paramNumeroNotaPrefeitura1)
+            if (!paramNumeroNotaPrefeitura)
             {
                 numeroNota = retornaNumeroNfse(nlNumeroNota[0].InnerText);
             }
@@ -1590,7 +1590,7 @@ namespace plugins
         /// ListaNfse, built from the first match of each tag, so a range reply listing several
         /// notes yields only the first.
         /// </summary>
-        public string ConverteConsultarNfseFaixaRespostaOrig(string respostacetil, nfsetipos.BeltaroConsultarNfseEnvio envio)
+        public string ConverteConsultarNfseFaixaRespostaOrig(string respPref, nfsetipos.BeltaroConsultarNfseEnvio envio)
         {
             string respfinal = "";
             try
@@ -1599,11 +1599,11 @@ namespace plugins
                 xmlResposta.XmlResolver = null;
                 XmlNodeList nlitens = null;
 
-                try { xmlResposta.LoadXml(respostacetil); }
+                try { xmlResposta.LoadXml(respPref); }
                 catch
                 {
-                    respostacetil = "<?xml version=\"1.0\"?>" + respostacetil;
-                    xmlResposta.LoadXml(respostacetil);
+                    respPref = "<?xml version=\"1.0\"?>" + respPref;
+                    xmlResposta.LoadXml(respPref);
                 }
 
                 nlitens = xmlResposta.GetElementsByTagName("Numero", "*");
@@ -1611,7 +1611,7 @@ namespace plugins
                 if (nlitens != null && nlitens.Count > 0)
                 {
                     respfinal = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"" + NAMESPACE +
-                        "\"><ListaNfse>" + MontaCompNfse(respostacetil, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse>" +
+                        "\"><ListaNfse>" + MontaCompNfse(respPref, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse>" +
                         "</ConsultarNfseFaixaResposta>";
                 }
                 else//erro na consulta
