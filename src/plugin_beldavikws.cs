@@ -226,7 +226,7 @@ namespace plugins
                 // data. Its inner XML is copied verbatim under the standard namespace.
                 if (nElementoMensagemRetorno != null && nElementoMensagemRetorno.Count > 0)
                 {
-                    return "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>"
+                    return "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno>"
                         + nElementoMensagemRetorno[0].InnerXml + "</ListaMensagemRetorno></CancelarNfseResposta>";
                 }
                 else
@@ -234,7 +234,7 @@ namespace plugins
                     // Only this success form starts with an XML declaration. NfseCancelamento is
                     // stamped "2.00" here, regardless of VERSAO_ABRASF.
                     return "<?xml version=\"1.0\" ?>" +
-                           "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                           "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"" + NAMESPACE + "\">" +
                               "<RetCancelamento>" +
                               "<NfseCancelamento versao=\"2.00\">" +
                               "<Confirmacao>" +
@@ -259,7 +259,7 @@ namespace plugins
             catch (Exception ex)
             {
                 nfsecomum.Log.WriteLine("ERRO TrataRespostaCancelarNfse(): " + ex.Message);
-                return "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + ex.Message + "</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+                return "<CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"" + NAMESPACE + "\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + ex.Message + "</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
             }
         }
 
@@ -872,9 +872,9 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.Bairro = nfseOrig.PrestadorServico.Endereco.Bairro;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipioSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
-                // Boxing and then calling ToString gives the enum member name, so tsUf.SP becomes
+                // ToString gives the enum member name, so tsUf.SP becomes
                 // "SP". A Uf the city left out stays null.
-                nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.UfSpecified ? ((object)nfseOrig.PrestadorServico.Endereco.Uf).ToString() : null;
+                nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.UfSpecified ? nfseOrig.PrestadorServico.Endereco.Uf.ToString() : null;
                 if (nfseOrig.PrestadorServico.Endereco.CodigoPais != null)
                 {
                     // The city's country code is text. A non-numeric value throws FormatException
@@ -889,7 +889,7 @@ namespace plugins
             {
                 nfseDest.OrgaoGerador = new nfsetipos.tcIdentificacaoOrgaoGerador();
                 nfseDest.OrgaoGerador.CodigoMunicipio = nfseOrig.OrgaoGerador.CodigoMunicipio;
-                nfseDest.OrgaoGerador.Uf = ((object)nfseOrig.OrgaoGerador.Uf).ToString();
+                nfseDest.OrgaoGerador.Uf = nfseOrig.OrgaoGerador.Uf.ToString();
             }
 
             if (nfseOrig.DeclaracaoPrestacaoServico != null)
@@ -953,7 +953,7 @@ namespace plugins
                     servicodest.ResponsavelRetencao = servicoorig.ResponsavelRetencao;
                     // This yields the enum name, so "Item1401" reaches the standard type, not
                     // "14.01".
-                    servicodest.ItemListaServico = ((object)servicoorig.ItemListaServico).ToString();
+                    servicodest.ItemListaServico = servicoorig.ItemListaServico.ToString();
                     servicodest.CodigoCnaeSpecified = servicoorig.CodigoCnaeSpecified;
                     servicodest.CodigoCnae = servicoorig.CodigoCnae;
                     servicodest.CodigoTributacaoMunicipio = servicoorig.CodigoTributacaoMunicipio;
@@ -1004,7 +1004,7 @@ namespace plugins
                         infdest.Tomador.Endereco.Bairro = infsorig.Tomador.Endereco.Bairro;
                         infdest.Tomador.Endereco.CodigoMunicipioSpecified = infsorig.Tomador.Endereco.CodigoMunicipioSpecified;
                         infdest.Tomador.Endereco.CodigoMunicipio = infsorig.Tomador.Endereco.CodigoMunicipio;
-                        infdest.Tomador.Endereco.Uf = infsorig.Tomador.Endereco.UfSpecified ? ((object)infsorig.Tomador.Endereco.Uf).ToString() : null;
+                        infdest.Tomador.Endereco.Uf = infsorig.Tomador.Endereco.UfSpecified ? infsorig.Tomador.Endereco.Uf.ToString() : null;
                         if (infsorig.Tomador.Endereco.CodigoPais != null)
                         {
                             infdest.Tomador.Endereco.CodigoPais = Int32.Parse(infsorig.Tomador.Endereco.CodigoPais);
@@ -1265,13 +1265,11 @@ namespace plugins
             if (!data.Contains("-"))
             {
                 //Converter a data recebida em formato correto;
-                CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-                DateTime datahora = DateTime.ParseExact(data, "dd/MM/yyyy", invariantCulture);
+                DateTime datahora = DateTime.ParseExact(data, "dd/MM/yyyy", CultureInfo.InvariantCulture);
 
                 if (datahora.ToString().Contains("aaaa"))
                 {
-                    string aux = data.Substring(6, 4) + "-" + data.Substring(3, 2) + "-" + data.Substring(0, 2) + "T00:00:00";
-                    return aux;
+                    return data.Substring(6, 4) + "-" + data.Substring(3, 2) + "-" + data.Substring(0, 2) + "T00:00:00";
                 }
                 else
                 {
@@ -1322,10 +1320,9 @@ namespace plugins
 
             request.Method = "POST";
             request.ContentType = "text/xml; charset=utf-8";
-            string headerAction = "";
             // The SOAPAction header is present but empty, so the operation is identified only by
             // the element inside the body.
-            request.Headers.Add("SOAPAction", headerAction);
+            request.Headers.Add("SOAPAction", "");
 
             UTF8Encoding encoding = new UTF8Encoding();
             byte[] bytes = encoding.GetBytes(soap);
@@ -1500,8 +1497,6 @@ namespace plugins
                 numeroRps = numeroRps.TrimStart('0');
             }
 
-            string tipoNFSe = "2";
-
             // Values shorter than twelve characters count as date-only, so "yyyy-MM-dd" gets
             // "T00:00:00" appended.
             if (nDataEmissao.Length < 12) nDataEmissao += "T00:00:00";
@@ -1519,7 +1514,7 @@ namespace plugins
             if (nlOptanteSimplesNacional != null && nlOptanteSimplesNacional.Count > 0)
                 resposta = resposta + "<OptanteSimplesNacional>" + nlOptanteSimplesNacional[0].InnerText + "</OptanteSimplesNacional>";
 
-            resposta = resposta + "<IncentivoFiscal>" + tipoNFSe + "</IncentivoFiscal>";
+            resposta = resposta + "<IncentivoFiscal>2</IncentivoFiscal>";
 
             resposta += "</InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
 
@@ -1575,10 +1570,7 @@ namespace plugins
             respTratada.XmlResolver = null;
 
             if (lista != null && lista.Count > 0)
-            {
-                lista = doc.GetElementsByTagName("return", "*");
                 respTratada.LoadXml(lista[0].InnerText);
-            }
             else
                 respTratada.LoadXml(resp);
 
