@@ -190,7 +190,7 @@ namespace plugins
         /// </summary>
         private string TrataRespostaCancelarNfse(string resp, string cnpj)
         {
-            //200X - Converter retorno dos outros padroes para o abrasf
+            //Converter retorno dos outros padroes para o abrasf
 
             try
             {
@@ -1471,7 +1471,6 @@ namespace plugins
             string numeroNota = "";
 
 
-            // N71
             /*
              * Para a consulta da NF não é necessária a concatenação da Unidade Gestora, na consulta é retornado essa informação e para a consulta precisa-se somente do 
              * número da nota, concatenar causa problemas na consulta.
