@@ -872,8 +872,8 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.Bairro = nfseOrig.PrestadorServico.Endereco.Bairro;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipioSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
-                // ToString gives the enum member name, so tsUf.SP becomes
-                // "SP". A Uf the city left out stays null.
+                // ToString gives the enum member name, so tsUf.SP becomes "SP". A Uf the city left
+                // out stays null.
                 nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.UfSpecified ? nfseOrig.PrestadorServico.Endereco.Uf.ToString() : null;
                 if (nfseOrig.PrestadorServico.Endereco.CodigoPais != null)
                 {
